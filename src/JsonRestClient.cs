@@ -53,7 +53,6 @@ namespace Docker.CSharp.Client
             HttpWebRequest request = this.CreateRequestTar(uri, method);
 
             using (Stream requestStream = await request.GetRequestStreamAsync())
-            using (StreamWriter streamWriter = new StreamWriter(requestStream, Encoding.UTF8))
             {
                 // The source stream is copied from its current position and is not disposed here;
                 // the caller keeps ownership.
@@ -89,11 +88,9 @@ namespace Docker.CSharp.Client
             if (body != null)
             {
                 using (Stream stream = await request.GetRequestStreamAsync())
-                using (StreamWriter streamWriter = new StreamWriter(stream, Encoding.UTF8))
                 {
                     // The JSON is encoded as UTF-8 bytes and written straight to the stream; the
-                    // StreamWriter is only disposed, which closes the stream before the response
-                    // is requested.
+                    // stream is disposed, which closes it before the response is requested.
                     string requestBody = JsonConvert.SerializeObject(body);
                     byte[] data = Encoding.UTF8.GetBytes(requestBody);
                     await stream.WriteAsync(data, 0, data.Length);

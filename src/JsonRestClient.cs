@@ -121,6 +121,8 @@ namespace Docker.CSharp.Client
         public async Task<string> GetStringAsync(string uri)
         {
             var response = await this.GetAsync(uri);
+            if (!response.IsSuccessStatusCode)
+                throw new HttpRequestException("GET " + uri + " did not succeed.");
 
             return await response.Content.ReadAsStringAsync();
         }
@@ -184,17 +186,23 @@ namespace Docker.CSharp.Client
             private class ResponseContent : IResponseContent
             {
                 private WebResponse response = null;
+                private MemoryStream body = new MemoryStream();
 
                 public ResponseContent(WebResponse response)
                 {
                     this.response = response;
+                    // The body is read into memory at once and its stream closed, so the connection
+                    // is released even when the caller never reads the content.
+                    using (Stream stream = response?.GetResponseStream())
+                        stream?.CopyTo(this.body);
+                    this.body.Position = 0;
                 }
 
                 public Task<Stream> ReadAsStreamAsync()
                 {
-                    // Each call returns the response stream itself, which can be read only once;
+                    // Each call returns the same buffered stream, which can be read only once;
                     // ReadAsStringAsync disposes it when done.
-                    return Task.FromResult(this.response.GetResponseStream());
+                    return Task.FromResult<Stream>(this.body);
                 }
 
                 public async Task<string> ReadAsStringAsync()

@@ -16,19 +16,17 @@ namespace Docker.CSharp.Client
 		{
 			this.key = key;
 			this.ca = ca;
-			// The callback is process-wide, so this handler stays attached to every HTTPS request
-			// until Dispose runs.
-			ServicePointManager.ServerCertificateValidationCallback += ValidateRemoteCertificateByCa;
 		}
 
 		public override void FillRequestByContext (HttpWebRequest request)
 		{
 			base.FillRequestByContext (request);
 			request.ClientCertificates.Add (key);
+			// Set on each request, so that clients alive at once each check their own server.
+			request.ServerCertificateValidationCallback = ValidateRemoteCertificateByCa;
 		}
 		public override void Dispose ()
 		{
-			ServicePointManager.ServerCertificateValidationCallback -= ValidateRemoteCertificateByCa;
 			base.Dispose ();
 		}
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
@@ -70,6 +71,15 @@ namespace Docker.CSharp.Client.Tests
         }
 
         [Fact]
+        public async Task GetStringAsyncThrowsOnAnErrorStatus()
+        {
+            Task serving = Reply(404, "{\"message\":\"page not found\"}");
+
+            await Assert.ThrowsAsync<HttpRequestException>(() => client.GetStringAsync("/containers/json"));
+            await serving;
+        }
+
+        [Fact]
         public async Task PostWithBodySendsExactlyItsJson()
         {
             Task serving = Reply(201, "{\"Id\":\"abc\"}");
@@ -106,6 +116,26 @@ namespace Docker.CSharp.Client.Tests
             await serving;
             Assert.False(response.IsSuccessStatusCode);
             Assert.Equal("{\"message\":\"No such container: x\"}", await response.Content.ReadAsStringAsync());
+        }
+
+        [Fact]
+        public async Task ReplyIsReadWholeWhenTheCallerReadsNoBody()
+        {
+            // More than the socket buffers hold: the server can send it all only if the client reads it.
+            var server = new TcpListener(IPAddress.Loopback, 0);
+            server.Start();
+            var raw = new JsonRestClient($"http://127.0.0.1:{((IPEndPoint)server.LocalEndpoint).Port}");
+            Task<JsonRestClient.Response> posting = raw.PostAsync("/containers/web/start");
+            using (TcpClient connection = await server.AcceptTcpClientAsync())
+            {
+                byte[] head = Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Length: {32 << 20}\r\n\r\n");
+                await connection.GetStream().WriteAsync(head, 0, head.Length);
+                Task sending = connection.GetStream().WriteAsync(new byte[32 << 20], 0, 32 << 20);
+
+                Assert.True((await posting).IsSuccessStatusCode);
+                Assert.Same(sending, await Task.WhenAny(sending, Task.Delay(10000)));
+            }
+            server.Stop();
         }
 
         [Fact]

@@ -11,7 +11,6 @@ using Xunit;
 
 namespace Docker.CSharp.Client.Tests
 {
-    // One class, so the tests that touch the process-wide certificate callback run one at a time.
     public class TlsTests
     {
         private static readonly X509Certificate2 ca = MakeCa("test ca");
@@ -64,7 +63,7 @@ namespace Docker.CSharp.Client.Tests
             }
         }
 
-        private static async Task<(JsonRestClient.Response, Task<string>)> Call(X509Certificate trusted)
+        private static async Task<(JsonRestClient.Response, Task<string>)> Call(X509Certificate trusted, bool withAnotherClient = false)
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -72,6 +71,7 @@ namespace Docker.CSharp.Client.Tests
             {
                 Task<string> serving = ServeOnce(listener);
                 using (var tlsClient = new TLSJsonRestClient($"https://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}", client, trusted))
+                using (withAnotherClient ? new TLSJsonRestClient($"https://127.0.0.1:{JsonRestClientTests.FreePort()}", client, ca) : null)
                 {
                     return (await tlsClient.GetAsync("/containers/json"), serving);
                 }
@@ -90,6 +90,14 @@ namespace Docker.CSharp.Client.Tests
             Assert.True(response.IsSuccessStatusCode);
             Assert.Equal("[]", await response.Content.ReadAsStringAsync());
             Assert.Equal(client.Thumbprint, await serving);
+        }
+
+        [Fact]
+        public async Task ClientKeepsItsCaWhileAnotherClientIsAlive()
+        {
+            var (response, _) = await Call(ca, withAnotherClient: true);
+
+            Assert.True(response.IsSuccessStatusCode);
         }
 
         [Fact]

@@ -185,12 +185,10 @@ namespace Docker.CSharp.Client
 
             private class ResponseContent : IResponseContent
             {
-                private WebResponse response = null;
                 private MemoryStream body = new MemoryStream();
 
                 public ResponseContent(WebResponse response)
                 {
-                    this.response = response;
                     // The body is read into memory at once and its stream closed, so the connection
                     // is released even when the caller never reads the content.
                     using (Stream stream = response?.GetResponseStream())

@@ -30,19 +30,18 @@ namespace Docker.CSharp.Client
 			base.Dispose ();
 		}
 
-		private bool ValidateRemoteCertificateByCa(object s, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+		private bool ValidateRemoteCertificateByCa(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
 		{
-			var request = s as HttpWebRequest;
+			var request = sender as HttpWebRequest;
 			// Only requests whose URI starts with baseAddress, ignoring case, are checked against
 			// the CA. Other requests keep the default validation.
-			if(request != null && request.RequestUri.ToString().ToLower().StartsWith(baseAddress.ToString().ToLower())) {
+			if(request != null && request.RequestUri.ToString().ToLower().StartsWith(baseAddress.ToLower())) {
 				// Chain errors are left to the CA check, but a missing certificate or a name
 				// mismatch is rejected outright.
 				if ((sslPolicyErrors & (SslPolicyErrors.RemoteCertificateNameMismatch | SslPolicyErrors.RemoteCertificateNotAvailable)) != SslPolicyErrors.None) {
 					return false;
 				}
-				var res = certificate.ValidateCertificateByCA (ca);
-				return res;
+				return certificate.ValidateCertificateByCA (ca);
 			}
 
 			return sslPolicyErrors == SslPolicyErrors.None;
@@ -53,22 +52,20 @@ namespace Docker.CSharp.Client
 	{
 		public static bool ValidateCertificateByCA(this X509Certificate certificateToValidate, X509Certificate ca)
 		{
-			var c = new X509Certificate2(certificateToValidate);
+			var certificate = new X509Certificate2(certificateToValidate);
 			var certCa = new X509Certificate2(ca);
 			var x509Chain = new X509Chain();
 			x509Chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
 			x509Chain.ChainPolicy.VerificationFlags = X509VerificationFlags.NoFlag;
 			x509Chain.ChainPolicy.ExtraStore.Add(certCa);
-			x509Chain.Build(c);
+			x509Chain.Build(certificate);
 
 			var root = x509Chain.ChainElements[x509Chain.ChainElements.Count - 1].Certificate;
 			// UntrustedRoot is tolerated because the CA comes only from ExtraStore. The thumbprint
 			// match requires that CA to be the chain's root.
-			var ok = x509Chain.ChainStatus.All(chainResult => chainResult.Status == X509ChainStatusFlags.NoError ||
+			return x509Chain.ChainStatus.All(chainResult => chainResult.Status == X509ChainStatusFlags.NoError ||
                 chainResult.Status == X509ChainStatusFlags.UntrustedRoot) &&
                 root.Thumbprint == certCa.Thumbprint;
-
-			return ok;
 		}
 	}
 }

@@ -10,16 +10,16 @@ namespace Docker.CSharp.Client
 		/// Widens to long before multiplying, so 4096.Mb() gives 4294967296 instead of overflowing
 		/// int.
 		/// </summary>
-		public static long Mb(this int bytes)
+		public static long Mb(this int megabytes)
 		{
-			return Mb((long)bytes);
+			return Mb((long)megabytes);
 		}
 		/// <summary>
 		/// Converts megabytes to bytes, e.g. 5.Mb() is 5 * 1024 * 1024 = 5242880.
 		/// </summary>
-		public static long Mb(this long bytes)
+		public static long Mb(this long megabytes)
 		{
-			return bytes * 1024 * 1024;
+			return megabytes * 1024 * 1024;
 		}
 	}
 

@@ -25,10 +25,6 @@ namespace Docker.CSharp.Client
 			// Set on each request, so that clients alive at once each check their own server.
 			request.ServerCertificateValidationCallback = ValidateRemoteCertificateByCa;
 		}
-		public override void Dispose ()
-		{
-			base.Dispose ();
-		}
 
 		private bool ValidateRemoteCertificateByCa(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
 		{

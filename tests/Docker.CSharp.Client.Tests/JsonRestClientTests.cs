@@ -126,11 +126,12 @@ namespace Docker.CSharp.Client.Tests
             server.Start();
             var raw = new JsonRestClient($"http://127.0.0.1:{((IPEndPoint)server.LocalEndpoint).Port}");
             Task<JsonRestClient.Response> posting = raw.PostAsync("/containers/web/start");
+            int size = 32 << 20;
             using (TcpClient connection = await server.AcceptTcpClientAsync())
             {
-                byte[] head = Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Length: {32 << 20}\r\n\r\n");
+                byte[] head = Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Length: {size}\r\n\r\n");
                 await connection.GetStream().WriteAsync(head, 0, head.Length);
-                Task sending = connection.GetStream().WriteAsync(new byte[32 << 20], 0, 32 << 20);
+                Task sending = connection.GetStream().WriteAsync(new byte[size], 0, size);
 
                 Assert.True((await posting).IsSuccessStatusCode);
                 Assert.Same(sending, await Task.WhenAny(sending, Task.Delay(10000)));
